@@ -1,0 +1,13 @@
+namespace ClipManager.Core.Models;
+
+public enum ItemScope
+{
+    History,
+    Favorites,
+    Pinned,
+    Trash,
+    /// <summary>
+    /// Category narrows the list to one content type.
+    /// </summary>
+    Category,
+}
