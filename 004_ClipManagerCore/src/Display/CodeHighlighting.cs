@@ -1,16 +1,6 @@
-namespace ClipManager.Core.Display;
+using ClipManager.Core.Services;
 
-/// <summary>Categoria visual de um trecho de código. Paleta fica na UI, não aqui.</summary>
-public enum TokenKind
-{
-    Keyword,
-    Type,
-    String,
-    Number,
-    Comment,
-    Punctuation,
-    Function,
-}
+namespace ClipManager.Core.Display;
 
 /// <summary>Trecho colorido de um texto — offsets no texto original.</summary>
 public readonly record struct CodeToken(int Start, int Length, TokenKind Kind);

@@ -11,5 +11,5 @@ public sealed record ClipboardSnapshot(
     int ImageWidth,
     int ImageHeight,
     SourceInfo Source,
-    bool HasInternalMarker,
-    bool ExcludedByOwner);
+    bool IsOwnWrite,
+    bool IsExcludedByOwner);

@@ -2,7 +2,7 @@ namespace ClipManager.Core.Models;
 
 public enum ItemScope
 {
-    History,
+    All,
     Favorites,
     Pinned,
     Trash,

@@ -8,4 +8,5 @@ public enum NoteKind
     /// Image notes hold PNG bytes instead of text.
     /// </summary>
     Image,
+    Mixed,
 }

@@ -1,8 +1,18 @@
 namespace ClipManager.Core.Models;
 
-public enum NoteKind { Text, Image, Mixed }
-
-public enum NoteScope { All, Unfiled, Folder, Pinned, Favorites, Trash }
+/// <summary>Which set of notes a filter targets: everything, pinned, favorites, unfiled, one folder, or trash.</summary>
+public enum NoteScope
+{
+    All,
+    Pinned,
+    Favorites,
+    Unfiled,
+    Folder,
+    /// <summary>
+    /// Folder needs a folder id in the query; the other scopes ignore it.
+    /// </summary>
+    Trash,
+}
 
 /// <summary>
 /// PerFolder is keyed by folder Id; Unfiled counts notes whose FolderId is null.

@@ -2,15 +2,6 @@ using ClipManager.Core.Models;
 
 namespace ClipManager.Core.Services;
 
-public enum ContextActionKind
-{
-    None,
-    OpenUrl,
-    CopyEmail,
-    ShowInFolder,
-    SaveAsFile,
-}
-
 /// <summary>Requirements FR24-FR27: the contextual caption offered for a row.</summary>
 public sealed record ContextAction(ContextActionKind Kind, string Label, string Payload);
 

@@ -1,4 +1,4 @@
-namespace ClipManager.Core.Storage;
+namespace ClipManager.Core.Services;
 
 /// <summary>
 /// Todos os caminhos do app ficam sob %LocalAppData%\ClipManager.

@@ -1,4 +1,4 @@
-namespace ClipManager.Core.Storage;
+namespace ClipManager.Core.Services;
 
 /// <summary>
 /// O clipboard do Windows é compartilhado: outro processo pode segurar a abertura

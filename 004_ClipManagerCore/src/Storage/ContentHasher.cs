@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 
-namespace ClipManager.Core.Storage;
+namespace ClipManager.Core.Services;
 
 public static class ContentHasher
 {

@@ -1,6 +1,6 @@
 using ClipManager.Core.Abstractions;
 
-namespace ClipManager.Core.Storage;
+namespace ClipManager.Core.Services;
 
 /// <summary>Janela curta o bastante para nunca pegar a cópia do usuário logo depois.</summary>
 public sealed class InternalWriteTracker : IInternalWriteTracker
