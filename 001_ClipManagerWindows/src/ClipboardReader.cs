@@ -53,14 +53,14 @@ public sealed class ClipboardReader : IClipboardReader
         {
             // Excluded content returns a snapshot without payload, so callers can tell "excluded"
             // apart from "empty".
-            return new ClipboardSnapshot(ClipboardItemType.Unsupported, sequence, null, null, 0, 0, source,
+            return new ClipboardSnapshot(ClipboardItemType.Unknown, sequence, null, null, 0, 0, source,
                 IsOwnWrite: false, IsExcludedByOwner: true);
         }
 
         // Nossa própria escrita não entra no histórico como item novo.
         if (dataObject.GetDataPresent(ClipboardFormats.InternalWrite))
         {
-            return new ClipboardSnapshot(ClipboardItemType.Unsupported, sequence, null, null, 0, 0, source,
+            return new ClipboardSnapshot(ClipboardItemType.Unknown, sequence, null, null, 0, 0, source,
                 IsOwnWrite: true, IsExcludedByOwner: false);
         }
 
