@@ -19,7 +19,7 @@ public partial class App : System.Windows.Application
     private SingleInstanceGuard? _singleInstance;
     private IHost? _host;
     private ITrayService? _tray;
-    private ILogger? _logger;
+    private Microsoft.Extensions.Logging.ILogger? _logger;
 
     /// <summary>
     /// This is async void, so any exception after the first await would escape to the dispatcher.
@@ -82,7 +82,7 @@ public partial class App : System.Windows.Application
             await _host.Services.GetRequiredService<DatabaseMigrator>().MigrateAsync();
             await _host.Services.GetRequiredService<ISettingsService>().InitializeAsync();
             await _host.Services.GetRequiredService<ImageRepairService>().RunOnceAsync();
-            await _host.Services.GetRequiredService<IClipboardHistoryService>().MaintenanceAsync(applyRetention: true);
+            await _host.Services.GetRequiredService<IClipboardHistoryService>().MaintenanceAsync(includeOrphanScan: true);
             await _host.Services.GetRequiredService<INoteService>().PurgeTrashAsync(
                 _host.Services.GetRequiredService<ISettingsService>().Current.TrashRetentionDays);
 

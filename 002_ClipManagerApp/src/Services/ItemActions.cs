@@ -111,9 +111,9 @@ public sealed class ItemActions
         string? message = outcome switch
         {
             PasteOutcome.Pasted => null,
-            PasteOutcome.CopiedWithoutWindow => "Copiado. Não encontrei a janela anterior: use Ctrl+V onde quiser colar.",
-            PasteOutcome.CopiedWithoutElevation => "Copiado. O programa de destino roda como administrador e não aceita colagem automática: use Ctrl+V.",
-            PasteOutcome.CopiedWithoutFocus => "Copiado. Não consegui voltar à janela anterior: use Ctrl+V.",
+            PasteOutcome.CopiedNoTarget => "Copiado. Não encontrei a janela anterior: use Ctrl+V onde quiser colar.",
+            PasteOutcome.CopiedTargetElevated => "Copiado. O programa de destino roda como administrador e não aceita colagem automática: use Ctrl+V.",
+            PasteOutcome.CopiedFocusFailed => "Copiado. Não consegui voltar à janela anterior: use Ctrl+V.",
             _ => "Copiado. Não consegui enviar o Ctrl+V: use Ctrl+V manualmente.",
         };
 
@@ -223,7 +223,7 @@ public sealed class ItemActions
 
         // Export results reuse ExportAsync with the payload as suggested extension; that nested
         // RunAsync reports its own errors, so none reach this wrapper.
-        if (result.Kind == ContextActionKind.Export)
+        if (result.Kind == ContextActionKind.SaveAsFile)
         {
             await ExportAsync(id, result.Payload);
             return;

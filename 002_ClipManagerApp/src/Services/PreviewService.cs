@@ -68,7 +68,7 @@ public sealed class PreviewService
                     window = new ImageViewerWindow(id, title, image, _actions);
                     break;
                 case ClipboardItemType.Text:
-                case ClipboardItemType.Other:
+                case ClipboardItemType.FileList:
                     window = new TextViewerWindow(item, _actions, _history);
                     break;
                 default:

@@ -279,6 +279,25 @@ public sealed partial class QuickPopupController : IDisposable
         }
     }
 
+    /// <summary>Carrega a lista do popup e então mostra e ativa a janela; pedidos durante a abertura são ignorados.</summary>
+    private async Task ShowAsync(QuickPopupWindow window)
+    {
+        _opening = true;
+        try
+        {
+            await _viewModel.ResetAndLoadAsync();
+            window.ShowPopup();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Falha ao abrir o Quick Popup");
+        }
+        finally
+        {
+            _opening = false;
+        }
+    }
+
     public void Dispose()
     {
         _hotkeys.QuickPopupPressed -= OnHotkey;

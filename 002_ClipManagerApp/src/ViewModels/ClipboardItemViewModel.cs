@@ -41,7 +41,7 @@ public sealed partial class ClipboardItemViewModel : ObservableObject
     public string TypeText => _model.Type switch
     {
         ClipboardItemType.Image => "Imagem",
-        ClipboardItemType.Files => "Arquivos",
+        ClipboardItemType.FileList => "Arquivos",
         _ => "Texto"
     };
     public string SizeText => Formatters.Size(_model.ContentSize);
@@ -58,20 +58,18 @@ public sealed partial class ClipboardItemViewModel : ObservableObject
 
     /// <summary>
     /// Ícone que ajuda a diferenciar o tipo de conteúdo na lista: arquivos, link,
-    /// código, JSON, comando ou texto comum.
+    /// código ou texto comum.
     /// </summary>
     public string IconGlyph
-        => _model.Type == ClipboardItemType.Files ? "\uE838"
+        => _model.Type == ClipboardItemType.FileList ? "\uE838"
          : Kind switch
          {
-             ContentKind.Link => "\uE71B",
+             ContentKind.Url => "\uE71B",
              ContentKind.Code => "\uE715",
-             ContentKind.Json => "\uE8B7",
-             ContentKind.Command => "\uE943",
              _ => "\uE8A5" // "TextDocument"
          };
 
-    private bool IsUrl => Kind == ContentKind.Link;
+    private bool IsUrl => Kind == ContentKind.Url;
 
     public string PreviewDisplay
     {

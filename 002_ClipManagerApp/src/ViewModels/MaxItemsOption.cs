@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using ClipManager.Core.Configuration;
 using ClipManager.Core.Services;
 
 namespace ClipManager.App.ViewModels;

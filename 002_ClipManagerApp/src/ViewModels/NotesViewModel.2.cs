@@ -317,7 +317,7 @@ public sealed partial class NotesViewModel : ObservableObject, IDisposable
         // Stale options are removed first, walking backwards so removals do not shift indices
         // still to be visited.
         for (var i = FolderOptions.Count - 1; i >= 0; i--)
-            if (!desired.Any(d => d.Id == FolderOptions[i].Id))
+            if (!desired.Any(d => d.Item1 == FolderOptions[i].Id))
                 FolderOptions.RemoveAt(i);
         for (var i = 0; i < desired.Count; i++)
         {

@@ -4,7 +4,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using ClipManager.App.Services;
 using ClipManager.Core.Models;
-using ClipManager.Data.Repositories;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

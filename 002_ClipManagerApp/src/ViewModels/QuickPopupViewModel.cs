@@ -168,7 +168,7 @@ public sealed partial class QuickPopupViewModel : ObservableObject, IDisposable
         {
             QuickPopupScope.Pinned => new ItemQuery { Scope = ItemScope.Pinned, Search = SearchText, Take = MaxItems },
             QuickPopupScope.Favorites => new ItemQuery { Scope = ItemScope.Favorites, Search = SearchText, Take = MaxItems },
-            _ => new ItemQuery { Scope = ItemScope.NonDeleted, PinnedFirst = false, Search = SearchText, Take = MaxItems },
+            _ => new ItemQuery { Scope = ItemScope.All, PinnedFirst = false, Search = SearchText, Take = MaxItems },
         };
         // CancellationToken.None is used because staleness is handled by the version check rather
         // than by cancellation, so a superseded query still runs to completion and its result is
@@ -325,7 +325,7 @@ public sealed partial class QuickPopupViewModel : ObservableObject, IDisposable
         // The popup closes before pasting so that focus returns to the target window before the
         // paste is sent. UseItemAsync only copies, so it can close afterwards.
         Close();
-        await _actions.PasteAsync(item.Id, plainText: false);
+        await _actions.PasteAsync(item.Id, hideMainWindow: false);
     }
 
     [RelayCommand]

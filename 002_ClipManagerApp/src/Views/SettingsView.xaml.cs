@@ -33,7 +33,7 @@ public partial class SettingsView : UserControl
 
         var mods = HotkeyModifiers.None;
         var pressed = Keyboard.Modifiers;
-        if (pressed.HasFlag(ModifierKeys.Control)) mods |= HotkeyModifiers.Ctrl;
+        if (pressed.HasFlag(ModifierKeys.Control)) mods |= HotkeyModifiers.Control;
         if (pressed.HasFlag(ModifierKeys.Alt)) mods |= HotkeyModifiers.Alt;
         if (pressed.HasFlag(ModifierKeys.Shift)) mods |= HotkeyModifiers.Shift;
         // Windows is also checked by key state, in addition to the Modifiers flag.

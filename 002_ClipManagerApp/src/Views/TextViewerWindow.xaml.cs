@@ -6,6 +6,7 @@ using System.Windows.Media;
 using ClipManager.App.Services;
 using ClipManager.App.ViewModels;
 using ClipManager.Core.Abstractions;
+using ClipManager.Core.Display;
 using ClipManager.Core.Models;
 using ClipManager.Core.Services;
 
