@@ -26,7 +26,7 @@ public sealed class NoteTests : IDisposable
         Assert.Equal("Cozinha", Assert.Single(await Query(new NoteQuery { Scope = NoteScope.Folder, FolderId = recipes.Id })).FolderName);
         await _store.Notes.DeleteFolderAsync(recipes.Id);
 
-        Assert.Null((await _store.Notes.GetAsync(note.Id)).FolderId);
+        Assert.Null((await _store.Notes.GetAsync(note.Id))!.FolderId);
         Assert.Single(await Query(new NoteQuery { Scope = NoteScope.Unfiled }));
     }
 
@@ -43,8 +43,8 @@ public sealed class NoteTests : IDisposable
         await _store.Notes.SetFolderAsync(first.Id, folder.Id);
 
         Assert.Equal(second.Id, (await Query(new NoteQuery()))[0].Id);
-        Assert.Equal("Segunda linha", (await _store.Notes.GetAsync(second.Id)).Title);
-        Assert.Equal(["praia", "Viagem"], (await _store.Notes.GetAsync(first.Id)).Tags);
+        Assert.Equal("Segunda linha", (await _store.Notes.GetAsync(second.Id))!.Title);
+        Assert.Equal(["praia", "Viagem"], (await _store.Notes.GetAsync(first.Id))!.Tags);
         Assert.Equal(first.Id, Assert.Single(await Query(new NoteQuery { Tag = "viagem" })).Id);
         Assert.Equal(first.Id, Assert.Single(await Query(new NoteQuery { Search = "aeroporto" })).Id);
         Assert.Equal(first.Id, Assert.Single(await Query(new NoteQuery { Search = "Pa" })).Id);
