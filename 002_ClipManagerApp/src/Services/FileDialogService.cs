@@ -25,6 +25,7 @@ public sealed class FileDialogService : IFileDialogService
                 break;
             }
         }
-        return dialog.ShowDialog(DialogOwner.Current) == true ? dialog.FileName : null;
+        var shown = DialogOwner.Current is { } owner ? dialog.ShowDialog(owner) : dialog.ShowDialog();
+        return shown == true ? dialog.FileName : null;
     }
 }
