@@ -103,7 +103,6 @@ public sealed class ClipboardCaptureService : IClipboardCaptureService
                 ? FileListFormat.BuildPreview(FileListFormat.Split(text))
                 : ContentHasher.BuildPreview(text);
             item.ContentSize = System.Text.Encoding.UTF8.GetByteCount(text);
-            item.MimeType = snapshot.Type == ClipboardItemType.FileList ? "text/uri-list" : "text/plain";
         }
 
         await _history.AddAsync(item, ct).ConfigureAwait(false);
