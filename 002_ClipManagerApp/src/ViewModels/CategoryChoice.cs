@@ -11,5 +11,7 @@ public sealed class CategoryChoice(long id, string name) : ObservableObject
     public long Id { get; } = id;
     public string Name { get; } = name;
 
-    public ICommand? PickCommand { get; set; }
+    private ICommand? _pickCommand;
+
+    public ICommand? PickCommand { get => _pickCommand; set => SetProperty(ref _pickCommand, value); }
 }

@@ -279,6 +279,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             Scope = ItemScope.All;
         }
+        // The capture target was deleted: back to no target, or every capture would fail.
+        if (_capture.TargetCategoryId is { } target && Catalog.Categories.All(c => c.Id != target))
+        {
+            _capture.TargetCategoryId = null;
+        }
     }
 
     [RelayCommand]
@@ -309,6 +314,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         try
         {
             await _categories.RenameAsync(category.Id, name);
+            await ReloadAsync();
         }
         catch (CategoryException ex)
         {
@@ -325,6 +331,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         try
         {
             await _categories.DeleteAsync(category.Id);
+            await ReloadAsync();
         }
         catch (Exception ex)
         {
