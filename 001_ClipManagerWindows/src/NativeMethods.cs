@@ -84,6 +84,9 @@ internal static partial class NativeMethods
     [LibraryImport("user32.dll", EntryPoint = "GetWindowTextW")]
     public static unsafe partial int GetWindowText(nint hWnd, char* lpString, int nMaxCount);
 
+    [LibraryImport("user32.dll", EntryPoint = "GetClassNameW")]
+    public static unsafe partial int GetClassName(nint hWnd, char* lpClassName, int nMaxCount);
+
     [LibraryImport("user32.dll")]
     public static partial nint SetWinEventHook(uint eventMin, uint eventMax, nint hmodWinEventProc,
         nint lpfnWinEventProc, uint idProcess, uint idThread, uint dwFlags);

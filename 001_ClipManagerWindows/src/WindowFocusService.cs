@@ -10,6 +10,11 @@ namespace ClipManager.Windows;
 /// </summary>
 public sealed class WindowFocusService : IWindowFocusService, IDisposable
 {
+    /// <summary>Classes of the taskbar and notification area, which take the foreground when the
+    /// tray icon or a taskbar button is clicked; they are never a paste target.</summary>
+    private static readonly string[] ShellTrayClasses =
+        ["Shell_TrayWnd", "Shell_SecondaryTrayWnd", "NotifyIconOverflowWindow", "TopLevelWindowForOverflowXamlIsland"];
+
     private readonly uint _ownProcessId = (uint)Environment.ProcessId;
     /// <summary>Kept in a field so the garbage collector never frees the callback the hook calls.</summary>
     private readonly NativeMethods.WinEventProc _callback;
@@ -71,10 +76,17 @@ public sealed class WindowFocusService : IWindowFocusService, IDisposable
             return;
         }
         NativeMethods.GetWindowThreadProcessId(hwnd, out uint pid);
-        if (pid != _ownProcessId)
+        if (pid != _ownProcessId && !ShellTrayClasses.Contains(ClassNameOf(hwnd)))
         {
             _last = hwnd;
         }
+    }
+
+    private static unsafe string ClassNameOf(nint hwnd)
+    {
+        char* buffer = stackalloc char[256];
+        int length = NativeMethods.GetClassName(hwnd, buffer, 256);
+        return new string(buffer, 0, Math.Max(0, length));
     }
 
     public void Dispose()

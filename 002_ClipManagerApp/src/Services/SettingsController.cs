@@ -71,6 +71,12 @@ public sealed class SettingsController : IDisposable
                 window.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
             }
 
+            // The number boxes save on LostFocus, which closing does not raise: the focused box's
+            // pending value is pushed here so a number typed just before closing is kept.
+            window.Closing += (_, _) =>
+                (System.Windows.Input.FocusManager.GetFocusedElement(window) as System.Windows.Controls.TextBox)
+                    ?.GetBindingExpression(System.Windows.Controls.TextBox.TextProperty)?.UpdateSource();
+
             window.Closed += (_, _) =>
             {
                 // A hotkey capture still in progress is cancelled on close so it does not outlive
