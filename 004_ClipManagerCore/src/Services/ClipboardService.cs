@@ -71,9 +71,9 @@ public sealed class ClipboardService : IClipboardService
                 }
 
                 payload = new ClipboardPayload(item.Type, FileListFormat.Join(existing), null);
-                // The stored hash is expected even when the list was filtered, so it matches the
-                // written content only when every path still exists.
-                _internalWrites.Expect(item.ContentHash);
+                // The hash of the list actually written is expected, so a filtered list is still
+                // recognised as the app's own write.
+                _internalWrites.Expect(ContentHasher.HashText(payload.Text!));
                 break;
 
             // An image item with no file path falls through to the default case and is rejected.
