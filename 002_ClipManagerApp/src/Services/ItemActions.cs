@@ -182,7 +182,7 @@ public sealed class ItemActions
     }, "copiar o texto");
 
     /// <summary>Salva uma imagem em PNG ou JPEG conforme a extensão escolhida no diálogo.</summary>
-    public async Task SaveImageAsync(long id, BitmapSource image)
+    public Task SaveImageAsync(long id, BitmapSource image) => RunAsync(async () =>
     {
         var item = await _history.GetAsync(id);
         if (item is null)
@@ -191,7 +191,7 @@ public sealed class ItemActions
         }
 
         await SaveImageAsync(ExportNaming.SuggestFileName(item), image);
-    }
+    }, "salvar a imagem em arquivo");
 
     /// <summary>
     /// Salva a imagem do visualizador, sugerindo o nome recebido (ou "Imagem", se ele ficar vazio).

@@ -49,7 +49,9 @@ public sealed class PreviewService
             }
 
             var item = await _history.GetAsync(id);
-            if (item is null)
+            // A second open of the same item (a double click) may have shown its window during the
+            // read; that window stays the only one.
+            if (item is null || _open.ContainsKey(id))
             {
                 return;
             }
@@ -61,6 +63,10 @@ public sealed class PreviewService
                 // An image item without a stored path falls to the default case and opens nothing.
                 case ClipboardItemType.Image when item.ImagePath is not null:
                     var image = await LoadBitmapAsync(item.ImagePath);
+                    if (_open.ContainsKey(id))
+                    {
+                        return;
+                    }
                     // Untitled images are titled by their last copy time.
                     var title = string.IsNullOrWhiteSpace(item.Title)
                         ? Formatters.DateTimeText(item.LastCopiedAt)

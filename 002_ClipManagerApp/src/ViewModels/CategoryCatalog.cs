@@ -83,7 +83,9 @@ public sealed class CategoryCatalog : IDisposable
 
         // Pass two walks the desired order: a matching id at the same index is kept (replaced only
         // on rename), otherwise the entry is inserted. Id 0 always stays first, e.g. [0, 5] plus
-        // new category 3 becomes [0, 5, 3] if the service returns 5 before 3.
+        // new category 3 becomes [0, 5, 3] if the service returns 5 before 3. An id that moved
+        // earlier is inserted again, so its old entry ends up past the desired count and is
+        // trimmed from the end.
         for (var i = 0; i < desired.Count; i++)
         {
             var (id, name) = desired[i];
@@ -93,6 +95,8 @@ public sealed class CategoryCatalog : IDisposable
             }
             else target.Insert(i, new CategoryChoice(id, name));
         }
+        while (target.Count > desired.Count)
+            target.RemoveAt(target.Count - 1);
     }
 
     /// <summary>

@@ -127,15 +127,19 @@ public sealed partial class NoteEditorViewModel : ObservableObject, IDisposable
     /// <summary>Carrega a nota de <paramref name="id"/> no rascunho, gravando antes o que estava pendente.</summary>
     public async Task LoadAsync(long? id)
     {
+        // Every call takes a new version number before the flush, even when clearing, so a flush,
+        // read or image decode that finishes after a later call sees a stale number and leaves the
+        // editor alone.
+        var version = ++_loadVersion;
+
         // Pending edits are written first, while NoteId, Title and Body still belong to the note
         // being left; after the fields below are overwritten they would go to the wrong note or be
         // lost.
         await FlushAsync();
+        if (version != _loadVersion)
+            return;
 
         Note? note;
-        // Every call takes a new version number, even when clearing, so a read or image decode
-        // that finishes after a later call sees a stale number and leaves the editor alone.
-        var version = ++_loadVersion;
 
         if (id is null)
         {
@@ -378,8 +382,17 @@ public sealed partial class NoteEditorViewModel : ObservableObject, IDisposable
 
             // The flag is cleared before the write. An edit made while UpdateAsync runs marks the
             // draft dirty again and schedules another save instead of being absorbed by this one.
+            // A failed write sets it again, so the next flush or edit retries the text.
             _dirty = false;
-            await _notes.UpdateAsync(id, Title, Body);
+            try
+            {
+                await _notes.UpdateAsync(id, Title, Body);
+            }
+            catch
+            {
+                _dirty = true;
+                throw;
+            }
             SavedText = "Salvo";
 
             var cts = CtsExtensions.Renew(ref _savedClear);

@@ -255,6 +255,9 @@ public sealed partial class NotesViewModel : ObservableObject, IDisposable
             ApplyFolders(counts);
             ApplyCounts(counts);
             ApplyTags(tags);
+            // A vanished tag filter dropped by ApplyTags starts a new query; this list is then stale.
+            if (version != _refreshVersion)
+                return;
             ApplyItems(list);
             OnPropertyChanged(nameof(ListTitle));
             OnPropertyChanged(nameof(EmptyMessage));
@@ -335,6 +338,9 @@ public sealed partial class NotesViewModel : ObservableObject, IDisposable
                 FolderOptions.Insert(i, new FolderChoice(id, name, color));
             }
         }
+        // A folder that moved earlier was inserted again above; its old entry is trimmed here.
+        while (FolderOptions.Count > desired.Count)
+            FolderOptions.RemoveAt(FolderOptions.Count - 1);
 
         // MoveChoices is rebuilt from scratch each time, because every entry carries its own
         // command bound to that folder id.
@@ -354,12 +360,13 @@ public sealed partial class NotesViewModel : ObservableObject, IDisposable
     private void ApplyTags(IReadOnlyList<TagCount> tags)
     {
         // Tag comparison is case-insensitive, matching IsTagSelected; if the filtered tag no
-        // longer exists, the filter is dropped so the list does not stay empty behind a chip that
-        // has vanished.
+        // longer exists, the filter is dropped and the list queried again without it, so it does
+        // not stay empty behind a chip that has vanished.
         if (_selectedTag is not null && tags.All(t => !t.Tag.Equals(_selectedTag, StringComparison.OrdinalIgnoreCase)))
         {
             _selectedTag = null; // a tag filtrada saiu do universo (todas as suas notas mudaram) — limpa o chip sumido
             OnPropertyChanged(nameof(HasSelectedTag));
+            _ = DebouncedRefreshAsync(0);
         }
 
         TagChips.Clear();

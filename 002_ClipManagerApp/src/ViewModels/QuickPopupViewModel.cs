@@ -38,7 +38,7 @@ public sealed partial class QuickPopupViewModel : ObservableObject, IDisposable
     /// <summary>Itens favoritados, usados no painel "Favoritos" da janela.</summary>
     public ObservableCollection<ClipboardItemViewModel> FavoriteItems { get; } = new();
 
-    [ObservableProperty] private string _searchText = "";
+    [ObservableProperty][NotifyPropertyChangedFor(nameof(EmptyMessage))] private string _searchText = "";
     [ObservableProperty] private ClipboardItemViewModel? _selectedItem;
     [ObservableProperty][NotifyPropertyChangedFor(nameof(IsEmpty), nameof(EmptyMessage))] private int _itemCount;
     [ObservableProperty] private string? _hint;
