@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 namespace ClipManager.Core.Services;
 
 /// <summary>
-/// Requirement FR6: classifies copied text into URL, e-mail, file path, code or
+/// Classifies copied text into URL, e-mail, file path, code or
 /// plain — in that order, so the most specific match wins. The matching is
 /// purely textual so it works on both platforms.
 /// </summary>
@@ -68,7 +68,7 @@ public static class ContentClassifier
             return false; // URLs in this feature are single-line tokens
         }
 
-        // Requirement FR6: "www.exemplo.com" counts as an action — assume https
+        // "www.exemplo.com" counts as an action — assume https
         // when the scheme is omitted, which is what browsers do.
         var candidate = trimmed.StartsWith("www.", StringComparison.OrdinalIgnoreCase)
             ? "https://" + trimmed
@@ -245,7 +245,7 @@ public static class ContentClassifier
         }
 
         // A ':' is only legal as the device separator in "C:" — anywhere else
-        // it betrays a sentence ("Hoje: 14h") or a time ("10:30") (US-12).
+        // it betrays a sentence ("Hoje: 14h") or a time ("10:30").
         var colon = unquoted.IndexOf(':');
         if (colon >= 0)
         {

@@ -4,7 +4,7 @@ using ClipManager.Core.Models;
 namespace ClipManager.Core.Services;
 
 /// <summary>
-/// Resolves and executes the contextual action for a history row (FR24-FR27).
+/// Resolves and executes the contextual action for a history row.
 /// </summary>
 public sealed class ContextActionService
 {
@@ -25,7 +25,7 @@ public sealed class ContextActionService
         _internalWrites = internalWrites;
     }
 
-    /// <summary>The caption to show on a row's hover button (FR47).</summary>
+    /// <summary>The caption to show on a row's hover button.</summary>
     public async Task<ContextAction?> GetActionAsync(long itemId, CancellationToken ct = default)
     {
         var item = await _history.GetAsync(itemId, ct).ConfigureAwait(false);
@@ -51,7 +51,7 @@ public sealed class ContextActionService
                 return new ContextActionResult(action.Kind, "Mostrado no Explorer");
 
             case ContextActionKind.CopyEmail:
-                // FR27: the bare address, not the mailto: form, goes to the
+                // The bare address, not the mailto: form, goes to the
                 // clipboard.
                 _internalWrites.Expect(ContentHasher.HashText(action.Payload));
                 await _writer.WriteAsync(new ClipboardPayload(ClipboardItemType.Text, action.Payload), ct).ConfigureAwait(false);

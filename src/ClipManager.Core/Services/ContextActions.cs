@@ -2,12 +2,12 @@ using ClipManager.Core.Models;
 
 namespace ClipManager.Core.Services;
 
-/// <summary>Requirements FR24-FR27: the contextual caption offered for a row.</summary>
+/// <summary>The contextual caption offered for a row.</summary>
 public sealed record ContextAction(ContextActionKind Kind, string Label, string Payload);
 
 /// <summary>
-/// Pure mapping from a history row to its single preferred action
-/// (requirements FR24, FR29). Kept separate from execution so the selection
+/// Pure mapping from a history row to its single preferred action.
+/// Kept separate from execution so the selection
 /// rules are testable and the same code drives both the list's contextual
 /// caption and the ellipsis menu.
 /// </summary>
@@ -22,8 +22,8 @@ public static class ContextActions
         switch (type)
         {
             case ClipboardItemType.FileList:
-                // The first copied item's containing folder is revealed
-                // (FR55); the full body stays available in the ellipsis menu.
+                // The first copied item's containing folder is revealed;
+                // the full body stays available in the ellipsis menu.
                 var firstPath = FileListFormat.Split(text).FirstOrDefault();
                 return firstPath is null
                     ? null
@@ -53,7 +53,7 @@ public static class ContextActions
             return new ContextAction(ContextActionKind.ShowInFolder, "Mostrar na pasta", path);
         }
 
-        // FR9: code gets an explicit "save as file" caption.
+        // Code gets an explicit "save as file" caption.
         if (ContentClassifier.Classify(text) == ContentKind.Code)
         {
             // The payload here is an extension, not the text; Classify returned Code, so text is

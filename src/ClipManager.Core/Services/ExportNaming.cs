@@ -3,7 +3,7 @@ using ClipManager.Core.Models;
 namespace ClipManager.Core.Services;
 
 /// <summary>
-/// Shared rules for "Salvar como…" (US-5): dialog filters and suggested
+/// Shared rules for "Salvar como…": dialog filters and suggested
 /// file names. Kept pure so the Windows shell and the future macOS shell
 /// produce identical defaults.
 /// </summary>

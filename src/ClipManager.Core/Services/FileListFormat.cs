@@ -1,7 +1,7 @@
 namespace ClipManager.Core.Services;
 
 /// <summary>
-/// Requirement FR55: file-list clipboard items are stored and compared as
+/// File-list clipboard items are stored and compared as
 /// newline-delimited absolute paths. This helper centralises the encoding and
 /// parsing so persistence, hashing, dedup and search agree on one format, and
 /// so nothing else ever has to know whether the platform delivered a drop list
@@ -27,7 +27,7 @@ public static class FileListFormat
 
     /// <summary>
     /// Compact, length-bounded preview for the list: the file names rather than
-    /// full paths, with a count prefix for collections (FR55).
+    /// full paths, with a count prefix for collections.
     /// </summary>
     public static string BuildPreview(IReadOnlyList<string> paths)
     {
