@@ -30,20 +30,20 @@ public sealed class HotkeyService : IHotkeyService, IDisposable
         _main = new Slot(OpenMainId);
     }
 
-    public ClipManager.Core.Models.HotkeyGesture? Current => _popup.Current;
+    public HotkeyGesture? Current => _popup.Current;
 
-    public ClipManager.Core.Models.HotkeyGesture? CurrentOpenMain => _main.Current;
+    public HotkeyGesture? CurrentOpenMain => _main.Current;
 
     public event EventHandler? QuickPopupPressed;
 
     public event EventHandler? OpenMainPressed;
 
-    public HotkeyRegistrationResult Register(ClipManager.Core.Models.HotkeyGesture gesture)
+    public HotkeyRegistrationResult Register(HotkeyGesture gesture)
     {
         return Register(_popup, gesture);
     }
 
-    public HotkeyRegistrationResult RegisterOpenMain(ClipManager.Core.Models.HotkeyGesture gesture)
+    public HotkeyRegistrationResult RegisterOpenMain(HotkeyGesture gesture)
     {
         return Register(_main, gesture);
     }
@@ -60,7 +60,7 @@ public sealed class HotkeyService : IHotkeyService, IDisposable
 
     // --- Implementação compartilhada pelos dois atalhos ---
 
-    private HotkeyRegistrationResult Register(Slot slot, ClipManager.Core.Models.HotkeyGesture gesture)
+    private HotkeyRegistrationResult Register(Slot slot, HotkeyGesture gesture)
     {
         if (_disposed)
         {
@@ -76,7 +76,7 @@ public sealed class HotkeyService : IHotkeyService, IDisposable
 
         // The old gesture is saved before unregistering so it can be restored if the new one
         // fails.
-        ClipManager.Core.Models.HotkeyGesture? previous = slot.Current;
+        HotkeyGesture? previous = slot.Current;
         // The current registration for this id is released first, because registering again with
         // the same id fails while the old one is still active.
         UnregisterNative(slot);
@@ -109,7 +109,7 @@ public sealed class HotkeyService : IHotkeyService, IDisposable
         slot.Current = null;
     }
 
-    private bool TryRegisterNative(Slot slot, ClipManager.Core.Models.HotkeyGesture gesture, out string? error)
+    private bool TryRegisterNative(Slot slot, HotkeyGesture gesture, out string? error)
     {
         // MOD_NOREPEAT stops a held key from firing WM_HOTKEY over and over.
         uint modifiers = (uint)gesture.Modifiers | NativeMethods.MOD_NOREPEAT;
@@ -224,6 +224,6 @@ public sealed class HotkeyService : IHotkeyService, IDisposable
 
         public bool Registered { get; set; }
 
-        public ClipManager.Core.Models.HotkeyGesture? Current { get; set; }
+        public HotkeyGesture? Current { get; set; }
     }
 }

@@ -401,18 +401,18 @@ public static class ContentClassifier
 
     private static bool IsSingleLineSql(string line)
     {
-        var upper = line.Trim();
+        var trimmed = line.Trim();
         var startsWithDml =
-            upper.StartsWith("SELECT ", StringComparison.OrdinalIgnoreCase)
-            || upper.StartsWith("INSERT ", StringComparison.OrdinalIgnoreCase)
-            || upper.StartsWith("UPDATE ", StringComparison.OrdinalIgnoreCase)
-            || upper.StartsWith("DELETE ", StringComparison.OrdinalIgnoreCase);
+            trimmed.StartsWith("SELECT ", StringComparison.OrdinalIgnoreCase)
+            || trimmed.StartsWith("INSERT ", StringComparison.OrdinalIgnoreCase)
+            || trimmed.StartsWith("UPDATE ", StringComparison.OrdinalIgnoreCase)
+            || trimmed.StartsWith("DELETE ", StringComparison.OrdinalIgnoreCase);
 
         // A DML verb alone is not enough; "Select the file" fails because there is no FROM, INTO
         // or SET.
         return startsWithDml && (
-            upper.Contains(" FROM ", StringComparison.OrdinalIgnoreCase)
-            || upper.Contains(" INTO ", StringComparison.OrdinalIgnoreCase)
-            || upper.Contains(" SET ", StringComparison.OrdinalIgnoreCase));
+            trimmed.Contains(" FROM ", StringComparison.OrdinalIgnoreCase)
+            || trimmed.Contains(" INTO ", StringComparison.OrdinalIgnoreCase)
+            || trimmed.Contains(" SET ", StringComparison.OrdinalIgnoreCase));
     }
 }
