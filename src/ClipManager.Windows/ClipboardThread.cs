@@ -47,7 +47,7 @@ public sealed class ClipboardThread : IDisposable
         {
             // Shutdown is queued behind work already pending at the same priority. It does not
             // wait for the thread to finish.
-            _dispatcher!.BeginInvokeShutdown(DispatcherPriority.Normal);
+            dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
         }
 
         _started.Dispose();

@@ -144,10 +144,8 @@ public sealed class TrayService : ITrayService, IDisposable
         }
         foreach (var item in items)
         {
-            // Copied to a local so each click handler keeps its own item id.
-            var id = item.Id;
             var mi = new MenuItem { Header = MenuLabel(item) };
-            mi.Click += (_, _) => { _actions.CopyAsync(id); };
+            mi.Click += (_, _) => { _actions.CopyAsync(item.Id); };
             _recentMenu.Items.Add(mi);
         }
     }
@@ -204,7 +202,7 @@ public sealed class TrayService : ITrayService, IDisposable
                 var id = choice.Id;
                 var mi = new MenuItem { Header = (id == current ? "●  " : "     ") + choice.Name };
                 mi.Click += (_, _) =>
-                    _captureState.TargetCategoryId = id == 0 ? (long?)null : id;
+                    _captureState.TargetCategoryId = id == 0 ? null : id;
                 _targetMenu.Items.Add(mi);
             }
         }

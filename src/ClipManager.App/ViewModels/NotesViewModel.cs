@@ -349,10 +349,9 @@ public sealed partial class NotesViewModel : ObservableObject, IDisposable
         {
             // Each command captures its own choice, so MoveSelectedAsync receives the id of the
             // clicked entry.
-            var captured = choice;
-            MoveChoices.Add(new FolderChoice(captured.Id, captured.Name, _folders.FirstOrDefault(f => f.Id == captured.Id)?.Color)
+            MoveChoices.Add(new FolderChoice(choice.Id, choice.Name, _folders.FirstOrDefault(f => f.Id == choice.Id)?.Color)
             {
-                PickCommand = new AsyncRelayCommand(() => MoveSelectedAsync(captured.Id)),
+                PickCommand = new AsyncRelayCommand(() => MoveSelectedAsync(choice.Id)),
             });
         }
     }
