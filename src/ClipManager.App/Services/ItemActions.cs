@@ -201,7 +201,7 @@ public sealed class ItemActions
         var path = _fileDialog.PickSavePath(
             "Salvar como",
             ExportNaming.Sanitize(suggestedName) is { Length: > 0 } safeName ? safeName : "Imagem",
-            "Imagem PNG (*.png)|*.png|Imagem JPEG (*.jpg)|*.jpg",
+            ExportNaming.ImageFilter,
             ".png");
 
         if (path is null)

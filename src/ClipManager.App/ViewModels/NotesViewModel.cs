@@ -587,7 +587,7 @@ public sealed partial class NotesViewModel : ObservableObject, IDisposable
             // map to unfiled until the dialog supplies one.
             long? folderId = folderChoiceId > 0 ? folderChoiceId : null;
             var folderName = _folders.FirstOrDefault(f => f.Id == folderChoiceId)?.Name;
-            if (folderChoiceId == -1)
+            if (folderChoiceId == FolderChoice.NewFolderId)
             {
                 var created = await CreateFolderViaDialogAsync();
                 // When the folder dialog is cancelled, nothing is created and no notification is

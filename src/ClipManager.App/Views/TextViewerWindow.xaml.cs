@@ -47,7 +47,7 @@ public partial class TextViewerWindow : Window
         _actions = actions;
         _history = history;
         // File lists are never detected; they always fall back to plain text.
-        _detected = _isFileList ? "text"
+        _detected = _isFileList ? CodeLanguages.PlainText
             : LanguageDetector.Detect(_text);
 
         InitializeComponent();
@@ -120,9 +120,9 @@ public partial class TextViewerWindow : Window
         NoteText.Text = note ?? "";
 
         var tooBig = _shown.Length > MaxHighlightChars;
-        var highlight = language != "text" && !tooBig;
+        var highlight = language != CodeLanguages.PlainText && !tooBig;
         // The size note appears only when highlighting would otherwise have applied.
-        UpdateInfo(language, tooBig && language != "text");
+        UpdateInfo(language, tooBig && language != CodeLanguages.PlainText);
 
         if (!highlight)
         {
@@ -209,7 +209,7 @@ public partial class TextViewerWindow : Window
         {
             var autoDetected = (LanguageBox.SelectedItem as LanguageChoice)?.Id is null;
             text += " · " + CodeLanguages.NameOf(language)
-                + (autoDetected && language != "text" ? " (detectada)" : "");
+                + (autoDetected && language != CodeLanguages.PlainText ? " (detectada)" : "");
         }
         InfoText.Text = text;
     }
