@@ -43,7 +43,7 @@ public sealed class ThemeService : IDisposable
     /// queued on the dispatcher. Without an Application, nothing runs.
     /// </summary>
     private void OnSettingsChanged(object? sender, EventArgs e) =>
-        System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => Apply(_settings.Current));
+        Application.Current?.Dispatcher.BeginInvoke(() => Apply(_settings.Current));
 
     private void OnUserPreferenceChanged(object sender, UserPreferenceChangedEventArgs e)
     {
@@ -51,7 +51,7 @@ public sealed class ThemeService : IDisposable
         // Dark ignores the Windows setting.
         if (e.Category != UserPreferenceCategory.General) return;
         if (_settings.Current.Theme != ClipManager.Core.Models.ThemeMode.System) return;
-        System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => Apply(_settings.Current));
+        Application.Current?.Dispatcher.BeginInvoke(() => Apply(_settings.Current));
     }
 
     /// <summary>Aplica o tema resolvido. Idempotente.</summary>
@@ -61,7 +61,7 @@ public sealed class ThemeService : IDisposable
         // Start.
         try
         {
-            var app = System.Windows.Application.Current;
+            var app = Application.Current;
             if (app is null) return;
 
             var useLight = s.Theme switch
@@ -89,7 +89,7 @@ public sealed class ThemeService : IDisposable
         }
     }
 
-    private static void SwapThemeDictionary(System.Windows.Application app, string file)
+    private static void SwapThemeDictionary(Application app, string file)
     {
         var merged = app.Resources.MergedDictionaries;
         var uri = new Uri("/ClipManager.App;component/Themes/" + file, UriKind.Relative);
