@@ -38,7 +38,7 @@ public sealed class ClipboardReader : IClipboardReader
         // clipboard state it describes, or an older one.
         uint sequence = NativeMethods.GetClipboardSequenceNumber();
 
-        IDataObject? dataObject = System.Windows.Clipboard.GetDataObject();
+        IDataObject? dataObject = Clipboard.GetDataObject();
         if (dataObject is null)
         {
             return null;
@@ -87,7 +87,7 @@ public sealed class ClipboardReader : IClipboardReader
         {
             try
             {
-                var image = System.Windows.Clipboard.GetImage();
+                var image = Clipboard.GetImage();
                 if (image is null)
                 {
                     return null;

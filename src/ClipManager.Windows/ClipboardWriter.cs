@@ -70,6 +70,6 @@ public sealed class ClipboardWriter : IClipboardWriter
         // as IsOwnWrite.
         dataObject.SetData(ClipboardFormats.InternalWrite, "1");
         // copy: true leaves the data on the clipboard after the app exits.
-        System.Windows.Clipboard.SetDataObject(dataObject, copy: true);
+        Clipboard.SetDataObject(dataObject, copy: true);
     }
 }
